@@ -286,6 +286,35 @@ namespace TameTweaks
             }
         }
 
+        /// A window beside the open bag with the animal's stats, while ShowStats is on.
+        private void OnGUI()
+        {
+            if (!Plugin.ShowStats.Value || _character == null || !InventoryGui.IsVisible() ||
+                InventoryGui.instance.m_currentContainer != _container)
+            {
+                return;
+            }
+            float level = Handling.LevelOf(_character);
+            string[] lines =
+            {
+                "Health " + _character.GetHealth().ToString("0") + "/" + _character.GetMaxHealth().ToString("0"),
+                "Damage +" + Percent(Handling.Stat.Damage),
+                "Carry weight " + Inventory.GetTotalWeight().ToString("0.#") + " of " + Capacity.ToString("0.#"),
+                "Animal Handling " + level.ToString("0") + ": health +" + Percent(Handling.Stat.Health) +
+                    ", carry weight +" + Percent(Handling.Stat.Carry)
+            };
+            GUI.Box(new Rect(20f, 200f, 300f, 30f + 20f * lines.Length), _character.name);
+            for (int i = 0; i < lines.Length; i++)
+            {
+                GUI.Label(new Rect(30f, 225f + 20f * i, 280f, 20f), lines[i]);
+            }
+        }
+
+        private string Percent(Handling.Stat stat)
+        {
+            return ((Handling.MultOf(_character, stat) - 1f) * 100f).ToString("0.#") + "%";
+        }
+
         /// Called from the death patch: everything in the bag is dropped on the ground.
         internal void DropAll()
         {
