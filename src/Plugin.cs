@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
-using System.Text;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -382,7 +380,7 @@ namespace TameTweaks
                 // get level 0.
                 if (view.IsOwner())
                 {
-                    Handling.Apply(character, view, following ? (float)level : 0f);
+                    Handling.Apply(character, view, following ? level : 0f);
                 }
             }
         }
